@@ -18,7 +18,7 @@ public sealed class Round
     public readonly Terminal Terminal;
     public readonly PlayerControllerB Player;
     public readonly GameNetworkManager Game;
-    private readonly Dictionary<int, (TerminalNode Quote, TerminalNode Confirm)> routes = new();
+    private static readonly Dictionary<int, (TerminalNode Quote, TerminalNode Confirm)> routes = new();
     private TerminalNode? confirm;
     private readonly HashSet<GrabbableObject> seen = new();
     private string held = "nothing";
