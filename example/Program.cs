@@ -35,7 +35,7 @@ while (Console.ReadLine() is { } line)
             default: Console.WriteLine("Unknown action: " + words[0]); continue;
         }
     }
-    catch (Exception e) when (e is FormatException or IndexOutOfRangeException)
+    catch (Exception e) when (e is FormatException or IndexOutOfRangeException or InvalidOperationException)
     {
         Console.WriteLine("Bad action: " + line);
         continue;

@@ -10,7 +10,7 @@ internal sealed class ServicePanel : MonoBehaviour
 {
     internal static readonly string[] Names =
     {
-        "Engine repair panel 1", "Engine repair panel 2", "Engine repair panel 3", "Roof electrical panel", "Rear oil fill port", "Apparatus booster"
+        "Engine repair panel A", "Engine repair panel B", "Engine repair panel C", "Roof electrical panel", "Rear oil fill port", "Apparatus booster"
     };
 
     internal static ServicePanel Create(int station, Transform parent, Vector3 localPosition)

@@ -163,11 +163,11 @@ public class RoundTests
         round.Goto(2); round.Press(); round.Wait(.5f);
         round.Explode(MaintenanceRuntime.Positions[2] + new Vector3(3, 0, 0), 1, 5);
         var loss = MaintenanceRules.HazardLoss(Plugin.ExplosionDamage.Value, 1, 5);
-        Shown($"Explosion damaged Engine repair panel 3 by {loss} condition.");
+        Shown($"Explosion damaged Engine repair panel C by {loss} condition.");
         Assert.Equal(82 - loss, State.Condition[2]);
         Assert.False(MaintenanceRuntime.Jobs[2].Active);
         round.Lightning(MaintenanceRuntime.Positions[0]);
-        Shown($"Lightning damaged Engine repair panel 1 by {Plugin.LightningDamage.Value} condition.");
+        Shown($"Lightning damaged Engine repair panel A by {Plugin.LightningDamage.Value} condition.");
     }
 
     [Fact]
