@@ -83,14 +83,9 @@ public sealed class RoundManager : MonoBehaviour
 public sealed class Terminal : MonoBehaviour
 {
     public int groupCredits;
-    public TerminalNode currentNode;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void LoadNewNode(TerminalNode node)
-    {
-        currentNode = node;
-        Console.WriteLine(node.displayText);
-    }
+    public void LoadNewNode(TerminalNode node) => Console.WriteLine(node.displayText);
 
     /// <summary>Charges a node's cost when the crew can pay it; a route node then asks the host to change level.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -11,8 +11,6 @@ namespace ShipMaintenance.Tests;
 /// </summary>
 public class ClientTests
 {
-    static MaintenanceState State => MaintenanceRuntime.State;
-
     [Fact]
     public void A_client_asks_for_the_state_each_second_until_the_hosts_arrives()
     {

@@ -9,6 +9,7 @@ static class Helpers
 {
     internal const string Config = "BepInEx/config/torvilix.shipmaintenance.cfg";
     internal static StringWriter Output = new();
+    internal static MaintenanceState State => MaintenanceRuntime.State;
 
     /// <summary>
     /// A user's edit of the config file, made before the plug-in first loads.

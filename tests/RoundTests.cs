@@ -8,8 +8,6 @@ namespace ShipMaintenance.Tests;
 
 public class RoundTests
 {
-    static MaintenanceState State => MaintenanceRuntime.State;
-
     [Fact]
     public void Start_lists_the_shop_items_at_the_configured_prices()
     {
