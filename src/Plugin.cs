@@ -19,7 +19,7 @@ public sealed class Plugin : BaseUnityPlugin
     private void Awake()
     {
         Log = Logger;
-        // The defaults are MaintenanceRuntime's own starting values.
+        // Defaults are MaintenanceRuntime's own starting values where it has one.
         HazardDamage = Config.Bind("Hazards", "HazardDamage", true, "Explosions and lightning near the landed ship damage the nearest system.");
         ExplosionDamage = Config.Bind("Hazards", "ExplosionDamage", 40, "Condition an explosion at the hull takes, 0 to 100.");
         LightningDamage = Config.Bind("Hazards", "LightningDamage", 60, "Condition a lightning strike at the hull takes, 0 to 100.");
