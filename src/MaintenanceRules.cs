@@ -89,7 +89,7 @@ internal sealed class MaintenanceState
         var state = new MaintenanceState();
         // Missing, wrong-length or unknown-version data yields a fresh, fully repaired state.
         if (data is null || data.Length != MaintenanceRules.SaveValues || data[0] != 1) return state;
-        for (int i = 0; i < 5; i++) state.Condition[i] = MaintenanceRules.Clamp(data[i + 1], 0, 100);
+        for (int i = 0; i < MaintenanceRules.Systems; i++) state.Condition[i] = MaintenanceRules.Clamp(data[i + 1], 0, 100);
         state.BoostValue = MaintenanceRules.Clamp(data[6], -1, 1000000);
         state.PendingSpentValue = MaintenanceRules.Clamp(data[7], -1, 1000000);
         // A pending spent core wins over a stored boost, so both are never set at once.

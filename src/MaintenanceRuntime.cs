@@ -26,8 +26,8 @@ public sealed class MaintenanceRuntime : MonoBehaviour
     {
         new(), new(), new(), new(), new(), new()
     };
-    internal static readonly ServicePanel[] Panels = new ServicePanel[6];
-    internal static readonly Vector3[] Positions = new Vector3[6];
+    internal static readonly ServicePanel[] Panels = new ServicePanel[MaintenanceRules.Stations];
+    internal static readonly Vector3[] Positions = new Vector3[MaintenanceRules.Stations];
     internal static bool Ready;
     internal static int Discount = 25;
     internal static int Decay = 18;
@@ -86,13 +86,13 @@ public sealed class MaintenanceRuntime : MonoBehaviour
             network.CustomMessagingManager.RegisterNamedMessageHandler(ConsumeName, OnConsume);
             network.CustomMessagingManager.RegisterNamedMessageHandler(NoticeName, OnNotice);
             network.CustomMessagingManager.RegisterNamedMessageHandler(SpentName, OnSpent);
-            for (var i = 0; i < 6; i++) Positions[i] = Plugin.Positions[i].Value;
+            for (var i = 0; i < MaintenanceRules.Stations; i++) Positions[i] = Plugin.Positions[i].Value;
             if (network.IsServer) LoadHost();
             nextSnapshot = 0;
         }
 
         if (Terminal == null) return;
-        for (var i = 0; i < 6; i++)
+        for (var i = 0; i < MaintenanceRules.Stations; i++)
         {
             if (Panels[i] == null) Panels[i] = ServicePanel.Create(i, round.elevatorTransform, Positions[i]);
             // The position is reapplied every frame so positions changed by a host broadcast take
@@ -131,7 +131,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         if (round.shipHasLanded && !round.inShipPhase && round.currentLevel != null && round.currentLevel.planetHasTime) State.VisitActive = true;
         if (round.inShipPhase && !round.shipIsLeaving && !round.shipHasLanded && State.FinishVisit(Decay)) Broadcast();
 
-        for (var i = 0; i < 6; i++)
+        for (var i = 0; i < MaintenanceRules.Stations; i++)
         {
             var job = Jobs[i];
             if (!job.Active) continue;
@@ -154,12 +154,12 @@ public sealed class MaintenanceRuntime : MonoBehaviour
             nextNoise = Time.realtimeSinceStartup + .65f;
             if (!round.inShipPhase && RoundManager.Instance != null)
             {
-                for (var i = 0; i < 6; i++)
+                for (var i = 0; i < MaintenanceRules.Stations; i++)
                 {
                     // The fifth argument is true only for station 5 while the hangar doors are
                     // closed.
                     if (Jobs[i].Active && Panels[i] != null)
-                        RoundManager.Instance.PlayAudibleNoise(Panels[i].transform.position, NoiseRange, .85f, 0, i == 5 && round.hangarDoorsClosed, 18474);
+                        RoundManager.Instance.PlayAudibleNoise(Panels[i].transform.position, NoiseRange, .85f, 0, i == MaintenanceRules.Booster && round.hangarDoorsClosed, MaintenanceRules.NoiseId);
                 }
             }
         }
@@ -216,7 +216,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         State = new MaintenanceState();
         foreach (var job in Jobs) job.Reset();
         pendingShells.Clear();
-        for (var i = 0; i < 6; i++)
+        for (var i = 0; i < MaintenanceRules.Stations; i++)
         {
             if (Panels[i] != null) { Destroy(Panels[i].gameObject); Panels[i] = null!; }
         }
@@ -232,32 +232,32 @@ public sealed class MaintenanceRuntime : MonoBehaviour
     }
 
     /// <summary>
-    /// Stations 0 to 2 need no item, so ulong.MaxValue stands in for "nothing held".
+    /// Stations 0 to 2 need no item, so Nobody stands in for "nothing held".
     /// </summary>
     private static ulong HeldId(PlayerControllerB player, int station) => station <= 2
-        ? ulong.MaxValue : player.currentlyHeldObjectServer == null ? ulong.MaxValue : player.currentlyHeldObjectServer.NetworkObjectId;
+        ? MaintenanceRules.Nobody : player.currentlyHeldObjectServer == null ? MaintenanceRules.Nobody : player.currentlyHeldObjectServer.NetworkObjectId;
 
     private static bool CanWork(PlayerControllerB? player, int station, ulong itemId, out Notice reason)
     {
         reason = Notice.Invalid;
         var ship = StartOfRound.Instance;
-        if (!Ready || station < 0 || station >= 6 || player == null || player.isPlayerDead || !player.isPlayerControlled || player.inSpecialInteractAnimation || ship == null ||
+        if (!Ready || station < 0 || station >= MaintenanceRules.Stations || player == null || player.isPlayerDead || !player.isPlayerControlled || player.inSpecialInteractAnimation || ship == null ||
             ship.shipIsLeaving || ship.travellingToNewLevel || ship.beganLoadingNewLevel || ship.firingPlayersCutsceneRunning || Panels[station] == null) return false;
-        if (Vector3.Distance(player.gameplayCamera.transform.position, Panels[station].transform.position) > 3.5f) { reason = Notice.TooFar; return false; }
+        if (Vector3.Distance(player.gameplayCamera.transform.position, Panels[station].transform.position) > MaintenanceRules.Reach) { reason = Notice.TooFar; return false; }
         // Stations 0 to 4 need a landed ship unless work in orbit is allowed. Station 5 is refused
         // while a boost is charged or a spent shell is still waiting.
-        if (station < 5 && !ship.shipHasLanded && !AllowOrbit) { reason = Notice.LandFirst; return false; }
-        if (station < 5 && State.Condition[station] >= 100) { reason = Notice.Full; return false; }
-        if (station == 5 && (State.BoostReady || State.PendingSpentValue >= 0)) { reason = Notice.Charged; return false; }
+        if (station < MaintenanceRules.Systems && !ship.shipHasLanded && !AllowOrbit) { reason = Notice.LandFirst; return false; }
+        if (station < MaintenanceRules.Systems && State.Condition[station] >= 100) { reason = Notice.Full; return false; }
+        if (station == MaintenanceRules.Booster && (State.BoostReady || State.PendingSpentValue >= 0)) { reason = Notice.Charged; return false; }
         if (station <= 2) return true;
 
-        reason = station == 4 ? Notice.NeedOil : station == 3 ? Notice.NeedFuse : Notice.NeedApparatus;
+        reason = station == MaintenanceRules.OilPort ? Notice.NeedOil : station == 3 ? Notice.NeedFuse : Notice.NeedApparatus;
         var held = player.currentlyHeldObjectServer;
         // The held object must be the exact one the job began with and must sit in the active
         // slot, so swapping items mid-job makes the check fail.
         if (held == null || !held.IsSpawned || held.NetworkObjectId != itemId || held.playerHeldBy != player ||
             !held.isHeld || player.currentItemSlot < 0 || player.currentItemSlot >= player.ItemSlots.Length || player.ItemSlots[player.currentItemSlot] != held) return false;
-        if (station == 4) return held.itemProperties == ItemCatalog.Oil;
+        if (station == MaintenanceRules.OilPort) return held.itemProperties == ItemCatalog.Oil;
         if (station == 3) return held.itemProperties == ItemCatalog.Fuse;
         return held is LungProp prop && !prop.isLungDocked && !prop.isLungDockedInElevator && prop.isLungPowered && held.itemProperties.isScrap;
     }
@@ -306,7 +306,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
     {
         if (!IsHost || !network!.ConnectedClients.ContainsKey(sender)) return;
         if (action == 0) { Broadcast(sender); return; }
-        if (station >= 6 || action > 3) return;
+        if (station >= MaintenanceRules.Stations || action > 3) return;
         if (action == 3) { if (Jobs[station].Cancel(sender)) Broadcast(); return; }
 
         var player = Player(sender);
@@ -324,7 +324,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         foreach (var job in Jobs) if (job.Active && job.Worker == sender) { Tell(sender, Notice.Busy); return; }
         // The apparatus station always takes 2 seconds, and the others take the configured
         // Seconds.
-        if (!Jobs[station].Begin(sender, item, Clock, station == 5 ? 2 : Seconds)) { Tell(sender, Notice.Busy); return; }
+        if (!Jobs[station].Begin(sender, item, Clock, station == MaintenanceRules.Booster ? 2 : Seconds)) { Tell(sender, Notice.Busy); return; }
         Broadcast();
     }
 
@@ -334,7 +334,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         var client = Jobs[station].Worker;
         Jobs[station].Reset();
         // The apparatus scrap value is read before Consume destroys the held item.
-        if (station == 5) State.LoadApparatus(worker.currentlyHeldObjectServer.scrapValue);
+        if (station == MaintenanceRules.Booster) State.LoadApparatus(worker.currentlyHeldObjectServer.scrapValue);
         else State.Repair(station);
         if (station > 2) Consume(worker);
         Tell(client, Notice.Finished);
@@ -375,7 +375,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         var ship = StartOfRound.Instance;
         // The shell is placed 0.75 below and 1 forward of the apparatus panel, in elevator-local
         // space.
-        var obj = Instantiate(ItemCatalog.Spent.spawnPrefab, ship.elevatorTransform.TransformPoint(Positions[5] + new Vector3(0, -.75f, 1)), Quaternion.identity, ship.elevatorTransform);
+        var obj = Instantiate(ItemCatalog.Spent.spawnPrefab, ship.elevatorTransform.TransformPoint(Positions[MaintenanceRules.Booster] + new Vector3(0, -.75f, 1)), Quaternion.identity, ship.elevatorTransform);
         var grabbable = obj.GetComponent<GrabbableObject>();
         grabbable.isInShipRoom = true; grabbable.isInElevator = true; grabbable.isInFactory = false;
         grabbable.SetScrapValue(State.PendingSpentValue);
@@ -461,13 +461,13 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         // order. That is 10 saved ints (40 bytes), 6 config ints (24), Seconds (4), AllowOrbit
         // (1), NoiseRange (4), 18 position floats (72) and 6 jobs of 32 bytes each, for 337 bytes
         // in all.
-        if (network == null || network.IsServer || sender != NetworkManager.ServerClientId || !reader.TryBeginRead(10 * 4 + 6 * 4 + 4 + 1 + 4 + 18 * 4 + 6 * 32)) return;
-        var saved = new int[10];
+        if (network == null || network.IsServer || sender != NetworkManager.ServerClientId || !reader.TryBeginRead(MaintenanceRules.SnapshotBytes)) return;
+        var saved = new int[MaintenanceRules.SaveValues];
         for (var i = 0; i < saved.Length; i++) reader.ReadValueSafe(out saved[i]);
         State = MaintenanceState.Load(saved);
         reader.ReadValueSafe(out Discount); reader.ReadValueSafe(out Decay); reader.ReadValueSafe(out OilPrice); reader.ReadValueSafe(out FusePrice);
         reader.ReadValueSafe(out BoostDiscount); reader.ReadValueSafe(out Salvage); reader.ReadValueSafe(out Seconds); reader.ReadValueSafe(out AllowOrbit); reader.ReadValueSafe(out NoiseRange);
-        for (var i = 0; i < 6; i++) { reader.ReadValueSafe(out float x); reader.ReadValueSafe(out float y); reader.ReadValueSafe(out float z); Positions[i] = new Vector3(x, y, z); }
+        for (var i = 0; i < MaintenanceRules.Stations; i++) { reader.ReadValueSafe(out float x); reader.ReadValueSafe(out float y); reader.ReadValueSafe(out float z); Positions[i] = new Vector3(x, y, z); }
         foreach (var job in Jobs) { reader.ReadValueSafe(out ulong worker); reader.ReadValueSafe(out ulong item); reader.ReadValueSafe(out double started); reader.ReadValueSafe(out double ready); job.Worker = worker; job.Item = item; job.Started = started; job.ReadyAt = ready; }
         Ready = true;
         ItemCatalog.ApplyPrices(OilPrice, FusePrice);
@@ -501,7 +501,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
     {
         if (network == null) return;
         // Notice 0 is "Service complete". Any other notice ends the local hold right away.
-        if (target == network.LocalClientId) { Show(notice); if ((byte)notice != 0) { held = -1; confirmed = false; } return; }
+        if (target == network.LocalClientId) { Show(notice); if (notice != Notice.Finished) { held = -1; confirmed = false; } return; }
         using var writer = new FastBufferWriter(1, Unity.Collections.Allocator.Temp);
         byte value = (byte)notice; writer.WriteValueSafe(value);
         network.CustomMessagingManager.SendNamedMessage(NoticeName, target, writer);

@@ -14,7 +14,7 @@ public sealed class Plugin : BaseUnityPlugin
     internal static ConfigEntry<bool> HazardDamage = null!, WorkInOrbit = null!;
     internal static ConfigEntry<int> ExplosionDamage = null!, LightningDamage = null!, OilCost = null!, FuseCost = null!, MaxDiscount = null!, Wear = null!, BoostDiscount = null!, SpentPercent = null!;
     internal static ConfigEntry<float> ServiceSeconds = null!, NoiseRange = null!;
-    internal static readonly ConfigEntry<Vector3>[] Positions = new ConfigEntry<Vector3>[6];
+    internal static readonly ConfigEntry<Vector3>[] Positions = new ConfigEntry<Vector3>[MaintenanceRules.Stations];
 
     private void Awake()
     {
@@ -33,7 +33,7 @@ public sealed class Plugin : BaseUnityPlugin
         WorkInOrbit = Config.Bind("Service", "WorkInOrbit", MaintenanceRuntime.AllowOrbit, "Allow service while the ship is in orbit.");
         NoiseRange = Config.Bind("Service", "NoiseRange", MaintenanceRuntime.NoiseRange, "How far enemies hear a service on a moon.");
         Vector3[] positions = { new(-3, 1.4f, -8), new(0, 1.4f, -8), new(3, 1.4f, -8), new(0, 4.6f, -2), new(-4.5f, 1, 2.5f), new(4.5f, 1.2f, 2.5f) };
-        for (var i = 0; i < 6; i++) Positions[i] = Config.Bind("Positions", ServicePanel.Names[i], positions[i], "Ship-local position of this panel.");
+        for (var i = 0; i < MaintenanceRules.Stations; i++) Positions[i] = Config.Bind("Positions", ServicePanel.Names[i], positions[i], "Ship-local position of this panel.");
         ItemCatalog.Register();
         new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
         var host = new GameObject("ShipMaintenance");

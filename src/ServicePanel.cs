@@ -18,7 +18,7 @@ internal sealed class ServicePanel : MonoBehaviour
         var root = new GameObject("ShipMaintenance_" + Names[station].Replace(" ", "")) { layer = 9, tag = "InteractTrigger" };
         root.transform.SetParent(parent, false); root.transform.localPosition = localPosition;
         root.AddComponent<BoxCollider>().size = new Vector3(.7f, .7f, .2f);
-        Visuals.Part(root.transform, "Panel", Vector3.zero, new Vector3(.6f, .6f, .08f), Visuals.Paint(Names[station], station == 5 ? new Color(.2f, .45f, .6f) : new Color(.45f, .45f, .42f)), PrimitiveType.Cube);
+        Visuals.Part(root.transform, "Panel", Vector3.zero, new Vector3(.6f, .6f, .08f), Visuals.Paint(Names[station], station == MaintenanceRules.Booster ? new Color(.2f, .45f, .6f) : new Color(.45f, .45f, .42f)), PrimitiveType.Cube);
         var trigger = root.AddComponent<InteractTrigger>();
         trigger.hoverTip = Names[station] + ": hold [E] to service"; trigger.interactable = true;
         trigger.onInteract.AddListener(_ => MaintenanceRuntime.BeginLocal(station));
