@@ -16,8 +16,8 @@ internal static class MaintenanceRules
     internal static int Quote(int basePrice, int condition, int maintenancePercent, bool boost, int boostPercent)
     {
         if (basePrice <= 0) return 0;
-        decimal factor = 1m - (decimal)(Clamp(condition, 0, 100) * Clamp(maintenancePercent, 0, 75)) / 10000m;
-        if (boost) factor *= 1m - (decimal)Clamp(boostPercent, 0, 95) / 100m;
+        decimal factor = 1m - Clamp(condition, 0, 100) * Clamp(maintenancePercent, 0, 75) / 10000m;
+        if (boost) factor *= 1m - Clamp(boostPercent, 0, 95) / 100m;
         // The result is never above the base price and never below 1 for a positive base; decimal
         // keeps the ceiling free of float error.
         return Math.Min(basePrice, Math.Max(1, (int)Math.Ceiling(basePrice * factor)));
@@ -25,7 +25,7 @@ internal static class MaintenanceRules
     /// <summary>
     /// Example: an original of 500 at 40% gives 200; the percent is capped at 90.
     /// </summary>
-    internal static int SpentValue(int original, int percent) => (int)((long)Clamp(original, 0, 1000000) * Clamp(percent, 0, 90) / 100);
+    internal static int SpentValue(int original, int percent) => Clamp(original, 0, 1000000) * Clamp(percent, 0, 90) / 100;
     internal static int HazardLoss(int baseDamage, float distance, float radius)
     {
         if (float.IsNaN(distance) || float.IsNaN(radius) || distance < 0 || radius < 0 || distance > radius) return 0;

@@ -112,7 +112,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         {
             var local = GameNetworkManager.Instance?.localPlayerController;
             var keyboard = InputSystem.actions != null && InputSystem.actions.FindAction("Interact", false).IsPressed();
-            if (!keyboard || local == null || local.inTerminalMenu || local.isTypingChat || !CanWork(local, held, heldItem, out var _))
+            if (!keyboard || local == null || local.inTerminalMenu || local.isTypingChat || !CanWork(local, held, heldItem, out _))
             {
                 StopLocal();
             }
@@ -136,7 +136,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
             var job = Jobs[i];
             if (!job.Active) continue;
             var player = Player(job.Worker);
-            var valid = player != null && CanWork(player, i, job.Item, out var _);
+            var valid = player != null && CanWork(player, i, job.Item, out _);
             // A job ends when the worker stops qualifying or when no heartbeat has pushed Expires
             // past the server clock.
             if (!valid || Clock > job.Expires)
@@ -350,8 +350,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         {
             using var writer = new FastBufferWriter(16, Unity.Collections.Allocator.Temp);
             writer.WriteValueSafe(slot);
-            ulong id = player.currentlyHeldObjectServer!.NetworkObjectId;
-            writer.WriteValueSafe(id);
+            writer.WriteValueSafe(player.currentlyHeldObjectServer!.NetworkObjectId);
             network!.CustomMessagingManager.SendNamedMessage(ConsumeName, player.actualClientId, writer);
         }
         player.DestroyItemInSlotClientRpc(slot);
@@ -386,7 +385,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         var spent = State.PendingSpentValue;
         State.PendingSpentValue = -1;
         using var writer = new FastBufferWriter(32, Unity.Collections.Allocator.Temp);
-        ulong id = grabbable.NetworkObjectId; writer.WriteValueSafe(id); writer.WriteValueSafe(spent);
+        writer.WriteValueSafe(grabbable.NetworkObjectId); writer.WriteValueSafe(spent);
         Vector3 local = obj.transform.localPosition; writer.WriteValueSafe(local.x); writer.WriteValueSafe(local.y); writer.WriteValueSafe(local.z);
         network!.CustomMessagingManager.SendNamedMessageToAll(SpentName, writer);
         Broadcast();
@@ -445,11 +444,11 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         using var writer = new FastBufferWriter(512, Unity.Collections.Allocator.Temp);
         // The reader in OnState takes exactly 10 ints here, so State.Save must keep producing 10
         // values, or every later field is read out of place.
-        foreach (var value in State.Save()) { int copy = value; writer.WriteValueSafe(copy); }
-        foreach (var value in new[] { Discount, Decay, OilPrice, FusePrice, BoostDiscount, Salvage }) { int copy = value; writer.WriteValueSafe(copy); }
+        foreach (var value in State.Save()) writer.WriteValueSafe(value);
+        foreach (var value in new[] { Discount, Decay, OilPrice, FusePrice, BoostDiscount, Salvage }) writer.WriteValueSafe(value);
         writer.WriteValueSafe(Seconds); writer.WriteValueSafe(AllowOrbit); writer.WriteValueSafe(NoiseRange);
-        foreach (var p in Positions) { Vector3 copy = p; writer.WriteValueSafe(copy.x); writer.WriteValueSafe(copy.y); writer.WriteValueSafe(copy.z); }
-        foreach (var job in Jobs) { ulong worker = job.Worker; writer.WriteValueSafe(worker); ulong item = job.Item; writer.WriteValueSafe(item); double started = job.Started; writer.WriteValueSafe(started); double ready = job.ReadyAt; writer.WriteValueSafe(ready); }
+        foreach (var p in Positions) { writer.WriteValueSafe(p.x); writer.WriteValueSafe(p.y); writer.WriteValueSafe(p.z); }
+        foreach (var job in Jobs) { writer.WriteValueSafe(job.Worker); writer.WriteValueSafe(job.Item); writer.WriteValueSafe(job.Started); writer.WriteValueSafe(job.ReadyAt); }
         if (target.HasValue) network!.CustomMessagingManager.SendNamedMessage(StateName, target.Value, writer);
         else network!.CustomMessagingManager.SendNamedMessageToAll(StateName, writer);
         UpdateHeldState();
@@ -503,7 +502,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         // Notice 0 is "Service complete". Any other notice ends the local hold right away.
         if (target == network.LocalClientId) { Show(notice); if (notice != Notice.Finished) { held = -1; confirmed = false; } return; }
         using var writer = new FastBufferWriter(1, Unity.Collections.Allocator.Temp);
-        byte value = (byte)notice; writer.WriteValueSafe(value);
+        writer.WriteValueSafe((byte)notice);
         network.CustomMessagingManager.SendNamedMessage(NoticeName, target, writer);
     }
 
