@@ -51,7 +51,7 @@ namespace ShipMaintenance
             else { Visuals.Part(prefab.transform, "Spout", new Vector3(.06f, .2f, 0), new Vector3(.05f, .17f, .05f), metal, PrimitiveType.Cube); Visuals.Part(prefab.transform, "Oil stripe", new Vector3(0, 0, -.082f), new Vector3(.17f, .045f, .015f), dark, PrimitiveType.Cube); }
             var scan = new GameObject("ScanNode"); scan.transform.SetParent(prefab.transform, false); scan.layer = 22;
             // The scan collider matches the item collider, so the scan area equals the grab area.
-            var sc = scan.AddComponent<BoxCollider>(); sc.size = collider.size;
+            var scanCollider = scan.AddComponent<BoxCollider>(); scanCollider.size = collider.size;
             var props = scan.AddComponent<ScanNodeProperties>(); props.headerText = name; props.subText = spent ? "Depleted - sell for scrap" : "Maintenance supply"; props.nodeType = spent ? 2 : 0; props.minRange = 0; props.maxRange = 13;
             var texture = new Texture2D(32, 32, TextureFormat.RGBA32, false); var pixels = new Color[32 * 32];
             // The icon is an opaque 16 x 23 block (x 8 to 23, y 4 to 26) coloured by kind, with

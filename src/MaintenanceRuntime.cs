@@ -53,7 +53,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
     /// <summary>
     /// A value of -1 means no local service is in progress.
     /// </summary>
-    private static int held = -1;
+    private static int heldStation = -1;
     private static ulong heldItem;
     private static bool confirmed;
     private static float nextHeartbeat;
@@ -108,11 +108,11 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         }
         ApplySpentDeliveries();
 
-        if (held >= 0)
+        if (heldStation >= 0)
         {
             var local = GameNetworkManager.Instance?.localPlayerController;
-            var keyboard = InputSystem.actions != null && InputSystem.actions.FindAction("Interact", false).IsPressed();
-            if (!keyboard || local == null || local.inTerminalMenu || local.isTypingChat || !CanWork(local, held, heldItem, out _))
+            var pressed = InputSystem.actions != null && InputSystem.actions.FindAction("Interact", false).IsPressed();
+            if (!pressed || local == null || local.inTerminalMenu || local.isTypingChat || !CanWork(local, heldStation, heldItem, out _))
             {
                 StopLocal();
             }
@@ -120,7 +120,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
             {
                 // The heartbeat goes out every 0.25 s while Interact is held, and it keeps the
                 // host-side job from expiring.
-                Request(2, (byte)held, heldItem);
+                Request(2, (byte)heldStation, heldItem);
                 nextHeartbeat = Time.realtimeSinceStartup + .25f;
             }
         }
@@ -212,7 +212,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         }
         // These fields are static and outlive the session, so everything is cleared here,
         // including the panels.
-        network = null; currentRound = null; terminal = null; Ready = false; held = -1; confirmed = false;
+        network = null; currentRound = null; terminal = null; Ready = false; heldStation = -1; confirmed = false;
         State = new MaintenanceState();
         foreach (var job in Jobs) job.Reset();
         pendingShells.Clear();
@@ -269,14 +269,14 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         var item = HeldId(player, station);
         if (!CanWork(player, station, item, out var reason)) { Show(reason); return; }
         StopLocal();
-        held = station; heldItem = item; confirmed = false; nextHeartbeat = Time.realtimeSinceStartup + .2f;
+        heldStation = station; heldItem = item; confirmed = false; nextHeartbeat = Time.realtimeSinceStartup + .2f;
         Request(1, (byte)station, item);
     }
 
     private static void StopLocal()
     {
-        if (held >= 0) Request(3, (byte)held, heldItem);
-        held = -1; confirmed = false;
+        if (heldStation >= 0) Request(3, (byte)heldStation, heldItem);
+        heldStation = -1; confirmed = false;
     }
 
     private static void Request(byte action, byte station, ulong item)
@@ -479,9 +479,9 @@ public sealed class MaintenanceRuntime : MonoBehaviour
     /// </summary>
     private static void UpdateHeldState()
     {
-        if (held < 0 || network == null) return;
-        if (Jobs[held].Worker == network.LocalClientId) confirmed = true;
-        else if (confirmed) { held = -1; confirmed = false; }
+        if (heldStation < 0 || network == null) return;
+        if (Jobs[heldStation].Worker == network.LocalClientId) confirmed = true;
+        else if (confirmed) { heldStation = -1; confirmed = false; }
     }
 
     internal static void Show(Notice notice)
@@ -500,7 +500,7 @@ public sealed class MaintenanceRuntime : MonoBehaviour
     {
         if (network == null) return;
         // Notice 0 is "Service complete". Any other notice ends the local hold right away.
-        if (target == network.LocalClientId) { Show(notice); if (notice != Notice.Finished) { held = -1; confirmed = false; } return; }
+        if (target == network.LocalClientId) { Show(notice); if (notice != Notice.Finished) { heldStation = -1; confirmed = false; } return; }
         using var writer = new FastBufferWriter(1, Unity.Collections.Allocator.Temp);
         writer.WriteValueSafe((byte)notice);
         network.CustomMessagingManager.SendNamedMessage(NoticeName, target, writer);
@@ -513,6 +513,6 @@ public sealed class MaintenanceRuntime : MonoBehaviour
         // Only 11 tips exist, so values above 10 are dropped.
         if (value > 10) return;
         Show((Notice)value);
-        if (value != 0) { held = -1; confirmed = false; }
+        if (value != 0) { heldStation = -1; confirmed = false; }
     }
 }
