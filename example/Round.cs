@@ -103,7 +103,7 @@ public sealed class Round
 
     public InteractTrigger[] Panels => Object.FindObjectsOfType<InteractTrigger>();
 
-    public void Goto(int panel) => Walk(Panels[panel].transform.localPosition + new Vector3(0, 0, 1));
+    public void Goto(int panel, PlayerControllerB? player = null) => Walk(Panels[panel].transform.localPosition + new Vector3(0, 0, 1), player);
 
     public void Walk(Vector3 local, PlayerControllerB? player = null)
     {

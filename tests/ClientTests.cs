@@ -57,7 +57,7 @@ public class ClientTests
         host.Land();
         host.Network.ConnectedClients[1] = new NetworkClient();
         var copy = host.AddPlayer(1);
-        host.Walk(Beside(3), copy);
+        host.Goto(3, copy);
         host.Take("fuse", player: copy, id: 900);
         host.Receive("request", begin, 1);
         Assert.Equal(1UL, MaintenanceRuntime.Jobs[3].Worker);

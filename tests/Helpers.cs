@@ -1,4 +1,3 @@
-using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -53,6 +52,4 @@ static class Helpers
         Assert.Contains(tip, Output.ToString());
         Output.GetStringBuilder().Clear();
     }
-
-    internal static Vector3 Beside(int panel, float x = 0) => MaintenanceRuntime.Positions[panel] + new Vector3(x, 0, 1);
 }

@@ -72,7 +72,7 @@ public class RoundTests
     public void Each_refusal_shows_its_notice()
     {
         var round = Fresh().Worn();
-        round.Walk(Beside(0) + new Vector3(0, 0, 3)); round.Press();
+        round.Walk(MaintenanceRuntime.Positions[0] + new Vector3(0, 0, 4)); round.Press();
         Shown("Move closer");
         round.Goto(4); round.Press();
         Shown("Hold a Maintenance oil can");
@@ -85,7 +85,7 @@ public class RoundTests
         round.Ship.shipIsLeaving = false; round.Orbit(); round.Press();
         Shown("Land the ship");
         round.Network.ConnectedClients[1] = new NetworkClient();
-        round.Walk(Beside(0), round.AddPlayer(1));
+        round.Goto(0, round.AddPlayer(1));
         round.Land(); round.Press();
         using (var writer = new FastBufferWriter(10, Unity.Collections.Allocator.Temp))
         {
